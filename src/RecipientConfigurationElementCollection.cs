@@ -1,0 +1,79 @@
+using System.Configuration;
+
+namespace Zaldaza.TeamAlert.Configuration
+{
+    [ConfigurationCollection(typeof(RecipientConfigurationElement), CollectionType = ConfigurationElementCollectionType.BasicMapAlternate, AddItemName = RecipientropertyName)]
+    public class RecipientConfigurationElementCollection : ConfigurationElementCollection
+    {
+        internal const string RecipientropertyName = "recipient";
+
+        public override ConfigurationElementCollectionType CollectionType
+        {
+            get { return ConfigurationElementCollectionType.BasicMapAlternate; }
+        }
+
+        protected override string ElementName
+        {
+            get
+            {
+                return RecipientropertyName;
+            }
+        }
+
+        public RecipientConfigurationElement this[int index]
+        {
+            get
+            {
+                return (RecipientConfigurationElement)BaseGet(index);
+            }
+        }
+        public RecipientConfigurationElement this[object name]
+        {
+            get
+            {
+                return (RecipientConfigurationElement)BaseGet(name);
+            }
+        }
+
+        public void Add(RecipientConfigurationElement recipientConfigurationElement)
+        {
+            BaseAdd(recipientConfigurationElement);
+        }
+
+        public void Remove(RecipientConfigurationElement recipientConfigurationElement)
+        {
+            BaseRemove(GetElementKey(recipientConfigurationElement));
+
+        }
+
+        public RecipientConfigurationElement GetItemAt(int index)
+        {
+            return (RecipientConfigurationElement)BaseGet(index);
+        }
+
+        public RecipientConfigurationElement GetItemByKey(string name)
+        {
+            return (RecipientConfigurationElement)BaseGet(name);
+        }
+
+        public override bool IsReadOnly()
+        {
+            return false;
+        }
+
+        protected override bool IsElementName(string elementName)
+        {
+            return (elementName == RecipientropertyName);
+        }
+
+        protected override object GetElementKey(ConfigurationElement element)
+        {
+            return ((RecipientConfigurationElement)element).Name;
+        }
+
+        protected override ConfigurationElement CreateNewElement()
+        {
+            return new RecipientConfigurationElement();
+        }
+    }
+}
