@@ -95,7 +95,7 @@ namespace Zaldaza.Expressions
             var query = syntax.NonLiteralTokens.AsQueryable();
 
             var count = query.Count();
-            while (count > 1)
+            while (count > 0)
             {
                 var filtered =
                     query

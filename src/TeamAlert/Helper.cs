@@ -8,7 +8,7 @@ namespace Zaldaza.TeamAlert
 
     internal static class Helper
     {
-        public static string Localize(BuildPhaseStatus buildPhaseStatus)
+        public static string Localize(this BuildPhaseStatus buildPhaseStatus)
         {
             switch (buildPhaseStatus)
             {
@@ -30,7 +30,7 @@ namespace Zaldaza.TeamAlert
             }
         }
 
-        public static string Localize(BuildStatus status)
+        public static string Localize(this BuildStatus status)
         {
             switch (status)
             {

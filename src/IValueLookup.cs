@@ -1,0 +1,7 @@
+namespace Zaldaza.Expressions
+{
+    public interface IValueLookup
+    {
+        object GetValue(string name);
+    }
+}

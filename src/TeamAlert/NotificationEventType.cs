@@ -1,0 +1,9 @@
+namespace Zaldaza.TeamAlert
+{
+    internal enum NotificationEventType
+    {
+        WorkItemChangedEvent,
+        BuildCompletionEvent,
+        BuildCompletionEvent2
+    }
+}

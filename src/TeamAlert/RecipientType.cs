@@ -1,0 +1,10 @@
+namespace Zaldaza.TeamAlert
+{
+    internal enum RecipientType
+    {
+        DisplayNameField,
+        SidField,
+        AccountNameField,
+        EmailAddress
+    }
+}

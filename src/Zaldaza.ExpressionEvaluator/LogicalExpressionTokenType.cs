@@ -1,0 +1,29 @@
+namespace Zaldaza.Expressions
+{
+    internal enum LogicalExpressionTokenType
+    {
+        VariableIndicator,
+        ParenthesisLeft,
+        ParenthesisRight,
+        LiteralString,
+        LiteralInteger,
+        LiteralDecimal,
+        ConstantNull,
+        ConstantToday,
+        OperatorDate,
+        OperatorAdd,
+        OperatorSubtract,
+        OperatorLessThan,
+        OperatorLessThanEqual,
+        OperatorGreaterThan,
+        OperatorGreaterThanEqual,
+        OperatorEqual,
+        OperatorNotEqual,
+        OperatorAnd,
+        OperatorOr,
+        OperatorNot,
+        OperatorUnder,
+        OperatorMatch,
+        OperatorLike
+    }
+}
