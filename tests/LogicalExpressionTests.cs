@@ -18,6 +18,7 @@ namespace Zaldaza.TeamAlert.Tests
                 "$state == 'Active' and $state != \"Closed\" and $priority < 3 and $priority <= 2 and $effort > 1 " +
                 "and $effort >= 1.5 and not ($priority == 1 or $state == 'Closed')").Evaluate(values.AsParameterProvider()));
             Assert.False(LogicalExpression.Parse("$priority != 2").Evaluate(values.AsParameterProvider()));
+            Assert.True(LogicalExpression.Parse("$state == $s").Evaluate(new Dictionary<string, object> { { "state", "A" }, { "s", "A" } }.AsParameterProvider()));
         }
 
         [Fact]

@@ -155,7 +155,7 @@ namespace Zaldaza.Expressions
             {
                 this.TakeCharacter();
 
-                while (char.IsLetterOrDigit(this.currentCharacter) && this.TakeCharacter())
+                while (!this.Eof && char.IsLetterOrDigit(this.currentCharacter) && this.TakeCharacter())
                 {
                 }
 
