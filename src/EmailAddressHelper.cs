@@ -18,7 +18,7 @@ namespace Zaldaza.TeamAlert
             this.requestContext = requestContext;
         }
 
-        public IList<AlertRecipient> FindByDispalyName(XElement eventDocument, string fieldPath)
+        public IList<AlertRecipient> FindByDisplayName(XElement eventDocument, string fieldPath)
         {
             var result = new List<AlertRecipient>();
 

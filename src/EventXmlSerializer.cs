@@ -132,7 +132,7 @@ namespace Zaldaza.TeamAlert
 
             BuildDetail build = eventArgs.Build;
 
-            var event1 = new BuildCompletionEvent
+            var buildCompletionEvent = new BuildCompletionEvent
                              {
                                  BuildUri = build.Uri,
                                  TeamFoundationServerUrl = locationService.GetHostLocation(requestContext, locationService.PublicAccessMapping),
@@ -150,10 +150,10 @@ namespace Zaldaza.TeamAlert
                                  BuildMachine = GetBuildMachine(build.BuildControllerUri)
                              };
 
-            event1.Title = string.Format(StringResources.BuildCompletionEmailTitle, event1.TeamProject, event1.Id,
-                event1.CompletionStatus);
+            buildCompletionEvent.Title = string.Format(StringResources.BuildCompletionEmailTitle, buildCompletionEvent.TeamProject, buildCompletionEvent.Id,
+                buildCompletionEvent.CompletionStatus);
 
-            return Helper.SerializeToXml(buildCompletionEventSerializer, event1);
+            return Helper.SerializeToXml(buildCompletionEventSerializer, buildCompletionEvent);
         }
 
         private XDocument GenerateBuildCompletionEvent2Xml(object notificationEventArgs)

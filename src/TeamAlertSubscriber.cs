@@ -119,13 +119,13 @@ namespace Zaldaza.TeamAlert
                 {
                     IList<AlertRecipient> alertRecipients = null;
 
-                    RecipientType recipienttype =
+                    RecipientType recipientType =
                         (RecipientType)Enum.Parse(typeof(RecipientType), recipientDefinition.Type, true);
 
-                    switch (recipienttype)
+                    switch (recipientType)
                     {
                         case RecipientType.DisplayNameField:
-                            alertRecipients = addressHelper.FindByDispalyName(eventDocument.Root,
+                            alertRecipients = addressHelper.FindByDisplayName(eventDocument.Root,
                                 recipientDefinition.Address);
                             break;
                         case RecipientType.SidField:
@@ -144,16 +144,16 @@ namespace Zaldaza.TeamAlert
 
                     if (alertRecipients != null)
                     {
-                        foreach (AlertRecipient alertRecipieint in alertRecipients)
+                        foreach (AlertRecipient alertRecipient in alertRecipients)
                         {
-                            if (!recipients.Contains(alertRecipieint.EmailAddress))
+                            if (!recipients.Contains(alertRecipient.EmailAddress))
                             {
-                                recipients.Add(alertRecipieint.EmailAddress);
+                                recipients.Add(alertRecipient.EmailAddress);
                                 
                                 email.SendMailNotification(
                                     requestContext, 
                                     eventDocument, 
-                                    alertRecipieint, 
+                                    alertRecipient, 
                                     recipientDefinition.AllowHtml, 
                                     recipientDefinition.AttachRawEvent);
                             }

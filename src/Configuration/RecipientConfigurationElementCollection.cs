@@ -2,10 +2,10 @@ using System.Configuration;
 
 namespace Zaldaza.TeamAlert.Configuration
 {
-    [ConfigurationCollection(typeof(RecipientConfigurationElement), CollectionType = ConfigurationElementCollectionType.BasicMapAlternate, AddItemName = RecipientropertyName)]
+    [ConfigurationCollection(typeof(RecipientConfigurationElement), CollectionType = ConfigurationElementCollectionType.BasicMapAlternate, AddItemName = RecipientPropertyName)]
     public class RecipientConfigurationElementCollection : ConfigurationElementCollection
     {
-        internal const string RecipientropertyName = "recipient";
+        internal const string RecipientPropertyName = "recipient";
 
         public override ConfigurationElementCollectionType CollectionType
         {
@@ -16,7 +16,7 @@ namespace Zaldaza.TeamAlert.Configuration
         {
             get
             {
-                return RecipientropertyName;
+                return RecipientPropertyName;
             }
         }
 
@@ -63,7 +63,7 @@ namespace Zaldaza.TeamAlert.Configuration
 
         protected override bool IsElementName(string elementName)
         {
-            return (elementName == RecipientropertyName);
+            return (elementName == RecipientPropertyName);
         }
 
         protected override object GetElementKey(ConfigurationElement element)

@@ -146,15 +146,15 @@ namespace Zaldaza.Expressions
 						{
 							case LogicalExpressionTokenType.OperatorAdd:
 							case LogicalExpressionTokenType.OperatorSubtract:
-								var tt = this.currentToken.TokenType;
+								var operatorType = this.currentToken.TokenType;
 								this.ReadToken();
 								var days = long.Parse(this.currentToken.Spelling);
 								this.ReadToken();
-								if (tt == LogicalExpressionTokenType.OperatorAdd)
+								if (operatorType == LogicalExpressionTokenType.OperatorAdd)
 								{
 									result = LinqExpression.Call(LogicalExpressionHelper.DateAddDaysMethod, result, LinqExpression.Constant(days, typeof(long)));
 								}
-								else if (tt == LogicalExpressionTokenType.OperatorSubtract)
+								else if (operatorType == LogicalExpressionTokenType.OperatorSubtract)
 								{
 									result = LinqExpression.Call(LogicalExpressionHelper.DateSubstractDaysMethod, result, LinqExpression.Constant(days, typeof(long)));
 								}
