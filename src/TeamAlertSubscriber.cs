@@ -108,7 +108,7 @@ namespace Zaldaza.TeamAlert
                                          EmailAddressHelper addressHelper,
                                          XDocument eventDocument)
         {
-            if ((!string.IsNullOrWhiteSpace(alert.FilterExpression)) == false
+            if (string.IsNullOrWhiteSpace(alert.FilterExpression)
                 ||
                 LogicalExpression.Parse(alert.FilterExpression, LogicalExpressionSyntax.ExtendedEventFilter).Evaluate(
                     eventDocument.Root.AsParameterProvider()))

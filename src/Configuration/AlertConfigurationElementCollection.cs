@@ -71,7 +71,7 @@ namespace Zaldaza.TeamAlert.Configuration
 		/// </summary>
 		public AlertConfigurationElement GetItemByKey(string name)
 		{
-			return (AlertConfigurationElement)this.BaseGet((object)name);
+			return (AlertConfigurationElement)this.BaseGet(name);
 		}
 
 		/// <summary>
